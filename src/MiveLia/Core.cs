@@ -434,8 +434,8 @@ namespace MiveLia
                     if (!FolderExt.ContainsKey(folder)) throw new Exception("path '" + Safe(pathIn) + "': folder '" + Safe(parts[0]) + "' is not on the allow-list");
                     if (!FolderExt[folder].Contains(ext)) throw new Exception("path '" + Safe(pathIn) + "': this kind of file is not allowed in '" + folder + "'");
                 }
-                full = Path.GetFullPath(Path.Combine(Root, p));
-                if (!full.StartsWith(Root + "\\", StringComparison.OrdinalIgnoreCase)) throw new Exception("path '" + Safe(pathIn) + "' leaves the game folder");
+                full = Path.GetFullPath(Path.Combine(Root, p.Replace('\\', Path.DirectorySeparatorChar)));
+                if (!full.StartsWith(Root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new Exception("path '" + Safe(pathIn) + "' leaves the game folder");
                 for (string d = Path.GetDirectoryName(full); d.Length > Root.Length; d = Path.GetDirectoryName(d))
                     if (Directory.Exists(d) && (File.GetAttributes(d) & FileAttributes.ReparsePoint) != 0) throw new Exception("path '" + Safe(pathIn) + "' goes through a link folder");
             }
