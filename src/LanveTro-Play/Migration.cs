@@ -126,7 +126,7 @@ namespace MiveLia
                 foreach (string f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
                 {
                     if ((File.GetAttributes(f) & FileAttributes.ReparsePoint) != 0) continue;
-                    Add(f, Path.Combine(dst, f.Substring(src.Length).TrimStart('\\')));
+                    Add(f, Path.Combine(dst, f.Substring(src.Length).TrimStart('\\', Path.DirectorySeparatorChar)));
                 }
             };
             // 2009 settings and profiles (the 2010 client lets portable.txt re-point these itself)

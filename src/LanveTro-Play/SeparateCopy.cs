@@ -78,7 +78,7 @@ namespace MiveLia
         private static void Make(string src, string dst, Action<long, long> progress, Action<string> log)
         {
             src = Path.GetFullPath(src).TrimEnd('\\'); dst = Path.GetFullPath(dst).TrimEnd('\\');
-            if (dst.StartsWith(src + "\\", StringComparison.OrdinalIgnoreCase) || src.StartsWith(dst + "\\", StringComparison.OrdinalIgnoreCase) || String.Equals(src, dst, StringComparison.OrdinalIgnoreCase))
+            if (dst.StartsWith(src + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || src.StartsWith(dst + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || String.Equals(src, dst, StringComparison.OrdinalIgnoreCase))
                 throw new Exception("the new folder must not be inside the old one");
             if (Directory.Exists(dst) && Directory.EnumerateFileSystemEntries(dst).Any()) throw new Exception(dst + " is not empty");
             var files = new List<KeyValuePair<string, long>>();
