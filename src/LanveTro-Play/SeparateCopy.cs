@@ -14,7 +14,7 @@ namespace MiveLia
         {
             string t = Environment.GetEnvironmentVariable("MXOR_TEST_COPY_TO"); // [MIGRATE5101]
             if (!String.IsNullOrEmpty(t) && Environment.GetCommandLineArgs().Contains("--test-print")) return t;
-            string drive = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
+            string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows), drive = String.IsNullOrEmpty(windows) ? null : Path.GetPathRoot(windows);   // no Windows folder under Mono
             if (String.IsNullOrEmpty(drive)) drive = @"C:\";
             string baseName = Path.Combine(drive, "Games", "MxO Revived");
             string f = baseName;
