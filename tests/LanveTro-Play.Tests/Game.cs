@@ -24,15 +24,21 @@ namespace MiveLia
         public Game(bool portable = true)
         {
             Directory.CreateDirectory(Root);
+            // the shared game folders, the setup state and ReJacked's folder of this test, never the real ones
+            Env["MXOR_TEST_APPDATA"] = Home("appdata");
+            Env["MXOR_TEST_LOCALAPPDATA"] = Home("localappdata");
+            Env["MXOR_TEST_REJACKED"] = "";
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LanveTro-Play.exe"), Exe);
             File.Copy(Path.Combine(Stubs, "launcher.exe"), At(Core.LaunchFile));
             if (portable) File.WriteAllText(At("portable.txt"), "");
         }
 
+        public string Home(string rel) { return Path.Combine(Root + ".home", rel); }
         public string Exe { get { return At("LanveTro-Play.exe"); } }
         public string At(string rel) { return Path.Combine(Root, rel.Replace('\\', Path.DirectorySeparatorChar)); }
         public string Text(string rel) { return File.Exists(At(rel)) ? File.ReadAllText(At(rel)) : null; }
-        public void Write(string rel, string text) { Directory.CreateDirectory(Path.GetDirectoryName(At(rel))); File.WriteAllText(At(rel), text); }
+        public void Write(string rel, string text) { Put(At(rel), text); }
+        public static void Put(string path, string text) { Directory.CreateDirectory(Path.GetDirectoryName(path)); File.WriteAllText(path, text); }
         public string LauncherGot { get { string t = Text("launcher-args.txt"); return t == null ? null : t.Trim(); } }
 
         public void Use(ListServer server)
@@ -55,7 +61,7 @@ namespace MiveLia
             }
         }
 
-        public void Dispose() { try { Directory.Delete(Root, true); } catch { } }
+        public void Dispose() { foreach (string d in new[] { Root, Root + ".home" }) try { Directory.Delete(d, true); } catch { } }
 
         static string FindStubs()
         {
