@@ -124,9 +124,10 @@ namespace MiveLia
                 if (exit == 0) { ProfileGuard.MarkGood(root, "the game closed normally", Log); return 0; }
                 Log(ProfileGuard.Tag + " the game ended with exit code " + exit + ".");
                 string account = ProfileGuard.AccountOf(root, started);
-                string question = "The game closed by itself while the world loaded, " + ProfileGuard.AskAt + " or more times in a row (account " + ProfileGuard.Show(account) + ").\r\n\r\n"
+                int crashes = ProfileGuard.WorldLoadCrash(root, account, Log);
+                string question = "The game closed by itself while the world loaded, " + crashes + " times in a row (account " + ProfileGuard.Show(account) + ").\r\n\r\n"
                     + "Broken game settings can cause that. Move this account's settings aside, so the game makes fresh ones?\r\n(They are kept in a Profiles-broken folder in the game folder.)";
-                if (ProfileGuard.WorldLoadCrash(root, account, Log) >= ProfileGuard.AskAt && Asked(question, f => f.Ask(question, "Yes, fresh settings", "No, keep them")))
+                if (crashes >= ProfileGuard.AskAt && Asked(question, f => f.Ask(question, "Yes, fresh settings", "No, keep them")))
                     ProfileGuard.MoveAside(root, account, Log);
                 return 0;
             }
@@ -142,7 +143,7 @@ namespace MiveLia
         {
             string line = GameArgs.Build(startArgs, icon, urls);
             if (dropped.Count > 0) Log("Not passed to the game: " + Core.Safe(String.Join(" ", dropped)));
-            Say(StatusText.Starting, false);
+            if (!problem) Say(StatusText.Starting, false);   // after a problem its message stays the newest line of the window
             try
             {
                 Process game = Process.Start(new ProcessStartInfo(Path.Combine(root, Core.LaunchFile), line) { WorkingDirectory = root, UseShellExecute = false });
