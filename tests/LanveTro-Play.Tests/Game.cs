@@ -50,15 +50,21 @@ namespace MiveLia
         // Returns what the starter printed; the read ends when every process it started has let go of its output.
         public string Run(params string[] args)
         {
-            var psi = new ProcessStartInfo(Exe, "--test-print --test-no-window " + String.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Root };
-            foreach (var kv in Env) psi.EnvironmentVariables[kv.Key] = kv.Value;
-            using (var p = Process.Start(psi))
+            using (var p = Start("--test-no-window " + String.Join(" ", args)))
             {
-                string output = p.StandardOutput.ReadToEnd();
+                var output = p.StandardOutput.ReadToEndAsync();
+                if (!output.Wait(TimeSpan.FromMinutes(2))) { try { p.Kill(); } catch { } throw new TimeoutException("the starter did not end"); }
                 p.WaitForExit();
                 ExitCode = p.ExitCode;
-                return output;
+                return output.Result;
             }
+        }
+
+        public Process Start(string args)
+        {
+            var psi = new ProcessStartInfo(Exe, "--test-print " + args) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Root };
+            foreach (var kv in Env) psi.EnvironmentVariables[kv.Key] = kv.Value;
+            return Process.Start(psi);
         }
 
         public void Dispose() { foreach (string d in new[] { Root, Root + ".home" }) try { Directory.Delete(d, true); } catch { } }
