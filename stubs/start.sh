@@ -16,5 +16,5 @@ echo "Server = http://127.0.0.1:$port/" > "$game/updater-settings.txt"
 trap 'kill $server' EXIT
 until python3 -c "import socket; socket.create_connection(('127.0.0.1', $port))" 2>/dev/null; do kill -0 $server; sleep 0.2; done
 cp "$game.server/updater-public-key.xml" "$game/"
-cd "$game" && mono LanveTro-Play.exe "$@"
-echo "start.sh: the starter ended with $?; the stand-in launcher got: $(cat "$game/launcher-args.txt" 2>/dev/null)"
+rc=0; cd "$game" && mono LanveTro-Play.exe "$@" || rc=$?
+echo "start.sh: the starter ended with $rc; the stand-in launcher got: $(cat "$game/launcher-args.txt" 2>/dev/null)"
