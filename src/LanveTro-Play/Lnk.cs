@@ -10,7 +10,7 @@ namespace MiveLia
     // ID list and LinkInfo as they are, its five strings, and the extra data as it is.
     internal static class Lnk
     {
-        private const int HasIdList = 0x1, HasLinkInfo = 0x2, HasName = 0x4, IsUnicode = 0x80, AllStrings = 0x7C;
+        private const int HasIdList = 0x1, HasLinkInfo = 0x2, HasName = 0x4, IsUnicode = 0x80, AllStrings = 0x7C, HasExpIcon = 0x4000;
         private static readonly byte[] LinkClsid = new Guid("00021401-0000-0000-C000-000000000046").ToByteArray();
 
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)] private static extern void SHChangeNotify(int ev, int flags, string path, IntPtr unused);
@@ -39,6 +39,9 @@ namespace MiveLia
             Parts p = Parse(File.ReadAllBytes(lnk));
             p.Strings[4] = icon;
             Array.Clear(p.Head, 0x38, 4);   // IconIndex: the first picture of the file
+            // Windows takes the icon from an IconEnvironmentDataBlock while HasExpIcon is set: both go
+            BitConverter.GetBytes(BitConverter.ToInt32(p.Head, 0x14) & ~HasExpIcon).CopyTo(p.Head, 0x14);
+            p.Extra = Without(p.Extra, 0xA0000007);
             Write(lnk, p);
         }
 
@@ -95,6 +98,19 @@ namespace MiveLia
                 w.Write(p.Extra);
                 w.Flush();
                 File.WriteAllBytes(lnk, m.ToArray());
+            }
+        }
+
+        // The extra data without the blocks of one signature; each block starts with its size and signature.
+        private static byte[] Without(byte[] extra, uint signature)
+        {
+            using (MemoryStream m = new MemoryStream())
+            {
+                int at = 0;
+                for (int size; at + 8 <= extra.Length && (size = BitConverter.ToInt32(extra, at)) >= 8 && at + size <= extra.Length; at += size)
+                    if (BitConverter.ToUInt32(extra, at + 4) != signature) m.Write(extra, at, size);
+                m.Write(extra, at, extra.Length - at);   // the terminal block
+                return m.ToArray();
             }
         }
 

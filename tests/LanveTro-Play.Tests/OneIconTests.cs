@@ -1,18 +1,29 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Xunit;
 
 namespace MiveLia
 {
     public class OneIconTests
     {
-        // A shortcut in the layout Windows writes: a LinkTargetIDList (here the item of "This PC") before its LinkInfo.
+        const string OldIcon = @"%ProgramFiles%\Old\launcher.exe";
+
+        // A shortcut in the layout Windows writes: a LinkTargetIDList (here the item of "This PC") before its LinkInfo,
+        // and an IconEnvironmentDataBlock with an old icon, used while HasExpIcon is set.
         static void AsWindowsWritesIt(string lnk)
         {
             byte[] b = File.ReadAllBytes(lnk);
             byte[] ids = { 0x16, 0x00, 0x14, 0x00, 0x1F, 0x50, 0xE0, 0x4F, 0xD0, 0x20, 0xEA, 0x3A, 0x69, 0x10, 0xA2, 0xD8, 0x08, 0x00, 0x2B, 0x30, 0x30, 0x9D, 0x00, 0x00 };
+            byte[] block = new byte[0x314];
+            BitConverter.GetBytes(0x314).CopyTo(block, 0);
+            BitConverter.GetBytes(0xA0000007).CopyTo(block, 4);
+            Encoding.Default.GetBytes(OldIcon).CopyTo(block, 8);
+            Encoding.Unicode.GetBytes(OldIcon).CopyTo(block, 8 + 260);
             b[0x14] |= 1;   // HasLinkTargetIDList
-            File.WriteAllBytes(lnk, b.Take(0x4C).Concat(ids).Concat(b.Skip(0x4C)).ToArray());
+            b[0x15] |= 0x40;   // HasExpIcon
+            File.WriteAllBytes(lnk, b.Take(0x4C).Concat(ids).Concat(b.Skip(0x4C).Take(b.Length - 0x50)).Concat(block).Concat(b.Skip(b.Length - 4)).ToArray());
         }
 
         [Fact]
@@ -39,6 +50,9 @@ namespace MiveLia
 
                 Assert.False(File.Exists(ours) || File.Exists(inMenu) || File.Exists(recorded));
                 Assert.Equal(game.Exe, Lnk.Icon(play));
+                byte[] now = File.ReadAllBytes(play);
+                Assert.Equal(0, BitConverter.ToInt32(now, 0x14) & 0x4000);
+                Assert.DoesNotContain(OldIcon, Encoding.Default.GetString(now));
                 Assert.Equal(new[] { game.Exe, "+AuthServerDNSName somehost" }, Lnk.Read(play));
                 Assert.Equal(otherBefore, File.ReadAllBytes(other));
                 Assert.Equal(renamedBefore, File.ReadAllBytes(renamed));
