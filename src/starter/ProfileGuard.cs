@@ -31,6 +31,7 @@ namespace MiveLia
             {
                 string prof = Prof(root);
                 string pending = Path.Combine(Bak(root), "pending");
+                if (Directory.Exists(pending)) Directory.Delete(pending, true);   // an earlier run's copy: MarkGood must not promote it
                 if (!Directory.Exists(prof)) { log(Tag + " no Profiles folder yet (new install or fresh settings) - nothing to back up."); return; }
                 long total = 0; int copied = 0;
                 foreach (string f in Files(prof)) { total += new FileInfo(f).Length; copied++; }

@@ -48,6 +48,11 @@ namespace MiveLia
                 Assert.True(File.Exists(Path.Combine(moved, "_moved-by-mxo-revived.txt")));
                 Assert.False(Directory.Exists(game.At("Profiles/neo")));
                 Assert.DoesNotContain("neo", game.Text("ProfilesBackup/guard-state.txt"));
+
+                Directory.Delete(game.At("Profiles"));
+                game.Env["MXOR_STANDIN_EXIT"] = "0";
+                Assert.Contains("no Profiles folder yet", game.Run());
+                Assert.False(Directory.Exists(game.At("ProfilesBackup/good-2")));   // the crashed run's copy did not become good-1
             }
         }
 
