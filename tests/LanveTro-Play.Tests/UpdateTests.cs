@@ -189,10 +189,11 @@ namespace MiveLia
         public void IconArgumentsKeepOnlyTheAllowedPlusOptions()
         {
             var dropped = new List<string>();
-            var kept = GameArgs.Filter(new[] { "+AuthServerDNSName", "auth.example", "+Cheat", "1", "-window", "+AuthServerPort", "-1", "-ignoreunknownvars", "-ignoreunknownvars" }, dropped);
+            var kept = GameArgs.Filter(new[] { "+AuthServerDNSName", "auth.example", "+Cheat", "1", "-window", "+AuthServerPort", "-1", "-ignoreunknownvars", "-ignoreunknownvars",
+                "+CommunityButtonURL", "https://forum.example.org/", "+SupportButtonURL", "https://forum.lanvetro.com/help" }, dropped);
 
-            Assert.Equal(new[] { "+AuthServerDNSName", "auth.example", "-ignoreunknownvars" }, kept);
-            Assert.Equal(new[] { "+Cheat 1", "-window", "+AuthServerPort -1" }, dropped);
+            Assert.Equal(new[] { "+AuthServerDNSName", "auth.example", "-ignoreunknownvars", "+SupportButtonURL", "https://forum.lanvetro.com/help" }, kept);
+            Assert.Equal(new[] { "+Cheat 1", "-window", "+AuthServerPort -1", "+CommunityButtonURL https://forum.example.org/" }, dropped);
         }
     }
 }

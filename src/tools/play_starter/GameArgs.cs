@@ -46,8 +46,9 @@ public static class GameArgs
             if (a.Length > 1 && a[0] == '+')
             {
                 string name = a.Substring(1);
-                if ((ServerVars.Contains(name, StringComparer.Ordinal) || UrlVars.Contains(name, StringComparer.Ordinal)) && i + 1 < args.Count && GoodValue(args[i + 1])) { res.Add(a); res.Add(args[i + 1]); i++; continue; }
-                dropped.Add(a + (i + 1 < args.Count ? " " + args[i + 1] : "")); i++;   // a "+" option: drop it together with its value
+                if (i + 1 < args.Count && ((ServerVars.Contains(name, StringComparer.Ordinal) && GoodValue(args[i + 1])) || (UrlVars.Contains(name, StringComparer.Ordinal) && GoodUrl(args[i + 1])))) { res.Add(a); res.Add(args[i + 1]); i++; continue; }
+                bool value = i + 1 < args.Count && !args[i + 1].StartsWith("+");   // a following "+" option is not its value
+                dropped.Add(a + (value ? " " + args[i + 1] : "")); if (value) i++;   // a "+" option: drop it together with its value
                 continue;
             }
             dropped.Add(a);
