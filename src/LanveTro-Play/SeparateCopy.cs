@@ -111,7 +111,7 @@ namespace MiveLia
             }
             catch
             {
-                if (createdDst) { try { Directory.Delete(dst, true); } catch { } }
+                try { Directory.Delete(dst, true); if (!createdDst) Directory.CreateDirectory(dst); } catch { }   // it was new or empty before: no half copy stays
                 throw;
             }
         }
