@@ -16,7 +16,7 @@ namespace MiveLia
         public const string After = "Or play the regular way, just like before.";
         private static readonly Color Bg = Color.FromArgb(11, 18, 20);
         private static readonly Color Panel = Color.FromArgb(16, 28, 31);
-        private static readonly Color Text_ = Color.FromArgb(214, 228, 230);
+        private static readonly Color TextColor = Color.FromArgb(214, 228, 230);
         private static readonly Color Cyan = Color.FromArgb(79, 240, 238);
         private static readonly Color Teal = Color.FromArgb(0, 190, 192);
         private static readonly Color Steel = Color.FromArgb(58, 72, 76);
@@ -26,10 +26,10 @@ namespace MiveLia
         public DotnetBox()
         {
             Text = "MxO Revived"; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = MinimizeBox = false;
-            ShowInTaskbar = true; StartPosition = FormStartPosition.CenterScreen; BackColor = Bg; ForeColor = Text_;
+            ShowInTaskbar = true; StartPosition = FormStartPosition.CenterScreen; BackColor = Bg; ForeColor = TextColor;
             Font = new Font("Segoe UI", 9.75f); AutoScaleMode = AutoScaleMode.None;
             AutoSize = true; AutoSizeMode = AutoSizeMode.GrowAndShrink;
-            int em = (int)Math.Round(Font.Height * 1.0);
+            int em = Font.Height;
             int wrap = em * 30;
 
             try { using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("LanveTro.ico")) if (s != null) Icon = new Icon(s); } catch { }
@@ -44,13 +44,13 @@ namespace MiveLia
             Label L(string t, Font fnt, Color c, int bottom) =>
                 new Label { Text = t, AutoSize = true, MaximumSize = new Size(wrap, 0), Font = fnt ?? Font, ForeColor = c, Margin = new Padding(0, 0, 0, bottom) };
             rows.Controls.Add(L(Heading, new Font("Segoe UI Semibold", 12f), Cyan, em / 2));
-            rows.Controls.Add(L(Body, null, Text_, em / 3));
+            rows.Controls.Add(L(Body, null, TextColor, em / 3));
             var link = new LinkLabel { Text = "https://dotnet.microsoft.com/download/dotnet/10.0", AutoSize = true, LinkColor = Cyan,
                 ActiveLinkColor = Color.White, VisitedLinkColor = Cyan, Margin = new Padding(0, 0, 0, em * 2 / 3) };
             link.LinkClicked += (s, e) => { Answer = "open"; Close(); };
             rows.Controls.Add(link);
-            rows.Controls.Add(L(After, null, Text_, em / 2));
-            noAsk = new CheckBox { Text = "Don't ask again for this game folder", AutoSize = true, ForeColor = Text_, Margin = new Padding(0, 0, 0, 0) };
+            rows.Controls.Add(L(After, null, TextColor, em / 2));
+            noAsk = new CheckBox { Text = "Don't ask again for this game folder", AutoSize = true, ForeColor = TextColor, Margin = new Padding(0, 0, 0, 0) };
             rows.Controls.Add(noAsk);
 
             var body = new FlowLayoutPanel { FlowDirection = FlowDirection.LeftToRight, AutoSize = true, WrapContents = false,
@@ -64,7 +64,7 @@ namespace MiveLia
                 var b = new Button { Text = t, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
                                      Padding = new Padding(em * 2 / 3, em / 4, em * 2 / 3, em / 4),
                                      FlatStyle = FlatStyle.Flat, BackColor = primary ? Color.FromArgb(0, 110, 112) : Bg,
-                                     ForeColor = primary ? Color.White : Text_, Cursor = Cursors.Hand, Margin = new Padding(0, 0, em * 2 / 3, 0) };
+                                     ForeColor = primary ? Color.White : TextColor, Cursor = Cursors.Hand, Margin = new Padding(0, 0, em * 2 / 3, 0) };
                 b.FlatAppearance.BorderColor = primary ? Teal : Steel; b.FlatAppearance.BorderSize = 1;
                 b.Click += (s, e) => { Answer = a; Close(); };
                 bar.Controls.Add(b); return b;

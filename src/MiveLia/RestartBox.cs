@@ -14,7 +14,7 @@ namespace MiveLia
         public const string WelcomeMarker = "lanvetro-launcher-welcome.txt";
         private static readonly Color Bg = Color.FromArgb(11, 18, 20);
         private static readonly Color Panel = Color.FromArgb(16, 28, 31);
-        private static readonly Color Text_ = Color.FromArgb(214, 228, 230);
+        private static readonly Color TextColor = Color.FromArgb(214, 228, 230);
         private static readonly Color Cyan = Color.FromArgb(79, 240, 238);
         private static readonly Color Teal = Color.FromArgb(0, 190, 192);
 
@@ -22,7 +22,7 @@ namespace MiveLia
         {
             Text = "MxO Revived"; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = MinimizeBox = false;
             ShowInTaskbar = true; TopMost = true; StartPosition = FormStartPosition.CenterScreen;
-            BackColor = Bg; ForeColor = Text_; Font = new Font("Segoe UI", 10.5f); AutoScaleMode = AutoScaleMode.None;
+            BackColor = Bg; ForeColor = TextColor; Font = new Font("Segoe UI", 10.5f); AutoScaleMode = AutoScaleMode.None;
             AutoSize = true; AutoSizeMode = AutoSizeMode.GrowAndShrink;
             int em = Font.Height;
 
@@ -37,7 +37,7 @@ namespace MiveLia
                 Margin = Padding.Empty, BackColor = Bg };
             rows.Controls.Add(new Label { Text = Heading, AutoSize = true, Font = new Font("Segoe UI Semibold", 13f),
                 ForeColor = Cyan, Margin = new Padding(0, 0, 0, em / 2) });
-            rows.Controls.Add(new Label { Text = Body, AutoSize = true, ForeColor = Text_, Margin = new Padding(0, 0, em * 4, 0) });
+            rows.Controls.Add(new Label { Text = Body, AutoSize = true, ForeColor = TextColor, Margin = new Padding(0, 0, em * 4, 0) });
 
             var body = new FlowLayoutPanel { FlowDirection = FlowDirection.LeftToRight, AutoSize = true, WrapContents = false,
                 Padding = new Padding(em + 4, em + 4, em + 4, em), BackColor = Bg, Margin = Padding.Empty };
