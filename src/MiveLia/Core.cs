@@ -448,7 +448,7 @@ namespace MiveLia
             if (dest != "" && size > 4096) throw new Exception("pubkey.dat is too large");
             string sha = (Str(P(e, "sha256")) ?? "").ToLowerInvariant();
             if (!Regex.IsMatch(sha, "^[0-9a-f]{64}$")) throw new Exception("path '" + Safe(pathIn) + "': bad sha256");
-            bool stamp; { object _s = P(e, "stamp"); stamp = (_s is bool) ? (bool)_s : false; }
+            bool stamp = P(e, "stamp") is bool b && b;
             if (stamp && p != LaunchFile) throw new Exception("path '" + Safe(pathIn) + "': only launcher.exe can be stamped");
 
             return new Item { Rel = p, Key = p.ToLowerInvariant() + "|" + dest, Dest = full,
@@ -528,12 +528,12 @@ namespace MiveLia
             List<string> keep = new List<string>();
             Dictionary<string, string> newBk = new Dictionary<string, string>();
             string prev = cur.Build == "" ? "previous" : cur.Build;
-            string cur_ = "the update";
+            string curFile = "the update";
             try
             {
                 foreach (Item it in todo)
                 {
-                    cur_ = it.Rel;
+                    curFile = it.Rel;
                     Directory.CreateDirectory(Path.GetDirectoryName(it.Dest));
                     string tmp = it.Dest + ".mxo-new";
                     temps.Add(tmp);
@@ -551,7 +551,7 @@ namespace MiveLia
                    sofort wieder zurueckgelegt. */
                 foreach (Item it in todo)
                 {
-                    cur_ = it.Rel;
+                    curFile = it.Rel;
                     if (File.Exists(it.Dest))
                     {
                         string bk = it.Dest + ".bak-" + prev;
@@ -593,7 +593,7 @@ namespace MiveLia
             catch (Exception ex)
             {
                 string lead = ex is UpdateProblem ? ((UpdateProblem)ex).Kind + ": " + ((UpdateProblem)ex).Message
-                                                  : "FAILED: could not install '" + cur_ + "' (" + Safe(ex.GetBaseException().Message) + ")";
+                                                  : "FAILED: could not install '" + curFile + "' (" + Safe(ex.GetBaseException().Message) + ")";
                 // ROLLBACK in reverse order
                 string outKind = ex is UpdateProblem ? ((UpdateProblem)ex).Kind : "FAILED";
                 bool undone = true;
