@@ -21,8 +21,8 @@ namespace MiveLia
             try
             {
                 string marker = Path.Combine(root, OneIcon.Marker);
-                string keep = Path.Combine(root, "LanveTro-Play.exe");
-                string powerful = Path.Combine(root, "LanveTro-Launcher.exe");
+                string keep = Path.Combine(root, Core.StarterName);
+                string launcher = Path.Combine(root, Core.LauncherExe);
                 if (File.Exists(marker)) return;
                 if (!File.Exists(keep)) return;
                 string desktop = test ? Environment.GetEnvironmentVariable("MXOR_TEST_DESKTOP") : Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
@@ -51,7 +51,7 @@ namespace MiveLia
                         string[] cur = Lnk.Read(raw);
                         if (String.IsNullOrEmpty(cur[0])) continue;
                         string full = Path.GetFullPath(cur[0]);
-                        if (String.Equals(full, Path.GetFullPath(powerful), StringComparison.OrdinalIgnoreCase) &&
+                        if (String.Equals(full, Path.GetFullPath(launcher), StringComparison.OrdinalIgnoreCase) &&
                             Path.GetFileName(raw).StartsWith("MxO Revived Launcher", StringComparison.OrdinalIgnoreCase)) // leave any third-party Launcher.exe icon alone
                         {
                             File.Delete(raw); removed++;

@@ -59,7 +59,7 @@ namespace MiveLia
             {
                 Make(root, target, (d, t) => progress("copying the game", d, t), log);
                 Migration.Convert(target, log);                                    // portable settings / profiles into the copy
-                File.Copy(exe, Path.Combine(target, "LanveTro-Play.exe"), true); // play exe inside the copy too
+                File.Copy(exe, Path.Combine(target, Core.StarterName), true); // play exe inside the copy too
                 File.WriteAllText(Path.Combine(target, "lanvetro-copy.txt"), "MxO Revived copy of " + root + ", made " + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + " by the MxO Revived starter (the original was only read).\r\n", System.Text.Encoding.UTF8);
                 if (!Retarget(root, target, log)) DesktopIcon(target, icon, test, log);
                 log("[MIGRATE5101] separate MxO Revived folder ready: " + target);
@@ -125,7 +125,7 @@ namespace MiveLia
                 if (String.IsNullOrEmpty(desktop)) { log("[MIGRATE5101] (test: no desktop icon)"); return; }
                 string path = Path.Combine(desktop, "MxO Revived.lnk");
                 if (File.Exists(path)) path = Path.Combine(desktop, "MxO Revived (own folder).lnk"); // do not overwrite a foreign icon
-                Lnk.Create(path, Path.Combine(newRoot, "LanveTro-Play.exe"), newRoot, "Play The Matrix Online on MxO Revived", String.Join(" ", icon.Select(x => x.Contains(" ") ? "\"" + x + "\"" : x)), Path.Combine(newRoot, "launcher.exe"));
+                Lnk.Create(path, Path.Combine(newRoot, Core.StarterName), newRoot, "Play The Matrix Online on MxO Revived", String.Join(" ", icon.Select(x => x.Contains(" ") ? "\"" + x + "\"" : x)), Path.Combine(newRoot, "launcher.exe"));
                 log("[MIGRATE5101] desktop icon " + path);
             }
             catch (Exception e) { log("[MIGRATE5101] no desktop icon (" + Core.Safe(e.Message) + ")"); }
@@ -148,7 +148,7 @@ namespace MiveLia
                     }
             }
             catch { }
-            string oldExe = Path.Combine(oldRoot, "LanveTro-Play.exe"), newExe = Path.Combine(newRoot, "LanveTro-Play.exe");
+            string oldExe = Path.Combine(oldRoot, Core.StarterName), newExe = Path.Combine(newRoot, Core.StarterName);
             foreach (string l in links)
             {
                 try
@@ -168,7 +168,7 @@ namespace MiveLia
         {
             List<string> a = new List<string>(icon);
             if (test) { a.Add("--test-print"); a.Add("--test-no-window"); }
-            string exe = Path.Combine(target, "LanveTro-Play.exe"); // this process is LanveTro-Play.exe
+            string exe = Path.Combine(target, Core.StarterName); // this process is LanveTro-Play.exe
             log("[MIGRATE5101] starting " + exe + " (the separate folder takes over)");
             Process.Start(new ProcessStartInfo(exe, String.Join(" ", a.Select(x => x.Contains(" ") ? "\"" + x + "\"" : x))) { WorkingDirectory = target, UseShellExecute = false });
             return 0;

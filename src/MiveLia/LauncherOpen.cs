@@ -23,7 +23,7 @@ namespace MiveLia
 
             OneIcon.Ensure(root, test, log);
 
-            var exe = Path.Combine(root, "LanveTro-Launcher.exe");
+            var exe = Path.Combine(root, Core.LauncherExe);
             var running = LauncherGate.LauncherPids(root);
             if (test)
             {
@@ -78,7 +78,7 @@ namespace MiveLia
             }
             // Only when a launcher update is already staged, check the signed list first and update
             // the launcher files. On any trouble, open the launcher as it is (never blocked).
-            if (File.Exists(Path.Combine(root, "lanvetro-launcher-update.txt")))
+            if (File.Exists(Path.Combine(root, Core.LauncherUpdateMarker)))
             {
                 try
                 {
