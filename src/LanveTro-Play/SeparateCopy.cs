@@ -26,11 +26,11 @@ namespace MiveLia
         private static bool Skip(string rel)
         {
             string r = rel.Replace('/', '\\');
-            string base_ = Path.GetFileName(r).ToLowerInvariant();
+            string name = Path.GetFileName(r).ToLowerInvariant();
             string first = r.Contains("\\") ? r.Substring(0, r.IndexOf('\\')).ToLowerInvariant() : null;
             if (first != null && new[] { "local", "documents", "pictures", "registry", ".rejacked", "temp", "crashdumps" }.Contains(first)) return true;
-            if (first == null && new[] { "portable.txt", "launchererrors.txt", "clienterrors.txt", "recoverycf.zcf", "updater-state.json", "updater.log", "lanvetro-play.exe", "lanvetro-play.exe.bak-previous", "lanvetro-copy.txt", "client.dll.pre-key-patch.bak", "lanvetro-portable.txt" }.Contains(base_)) return true;
-            return base_.EndsWith(".log") || base_.EndsWith(".mxo-new") || base_.Contains(".bak-") || base_.Contains(".before-") || base_.Contains(".mxo-bak");
+            if (first == null && new[] { "portable.txt", "launchererrors.txt", "clienterrors.txt", "recoverycf.zcf", "updater-state.json", "updater.log", "lanvetro-play.exe", "lanvetro-play.exe.bak-previous", "lanvetro-copy.txt", "client.dll.pre-key-patch.bak", "lanvetro-portable.txt" }.Contains(name)) return true;
+            return name.EndsWith(".log") || name.EndsWith(".mxo-new") || name.Contains(".bak-") || name.Contains(".before-") || name.Contains(".mxo-bak");
         }
 
         // Asks, copies (read only - the source is never written), repoints the recorded icons to the
@@ -90,7 +90,7 @@ namespace MiveLia
                 if (Skip(rel)) continue;
                 files.Add(new KeyValuePair<string, long>(rel, info.Length));
             }
-            long total = files.Sum(x => x.Value), so_far = 0;
+            long total = files.Sum(x => x.Value), soFar = 0;
             try { long free = new DriveInfo(Path.GetPathRoot(dst)).AvailableFreeSpace; if (free < total + 300L * 1048576L) throw new Exception(String.Format("not enough free space on {0}: needs {1:N1} GB, {2:N1} GB free", Path.GetPathRoot(dst), (total + 300L * 1048576L) / 1073741824.0, free / 1073741824.0)); } catch (Exception e) when (e.Message.StartsWith("not enough")) { throw; } catch { }
             string keep = Path.Combine(src, "client.dll.pre-key-patch.bak");
             bool hadKeep = File.Exists(keep);
@@ -106,7 +106,7 @@ namespace MiveLia
                     Directory.CreateDirectory(Path.GetDirectoryName(to));
                     File.Copy(from, to, false);
                     File.SetAttributes(to, File.GetAttributes(to) & ~FileAttributes.ReadOnly);
-                    so_far += kv.Value; progress(so_far, total);
+                    soFar += kv.Value; progress(soFar, total);
                 }
             }
             catch
