@@ -97,7 +97,7 @@ namespace MiveLia
             {
                 if (!File.Exists(file)) return null;
                 Regex rx = new Regex(@"^\s*" + Regex.Escape(name) + @"\s*=\s*(\S+)", RegexOptions.IgnoreCase);
-                foreach (string line in File.ReadAllText(file, Bytes1).Split('\n'))
+                foreach (string line in File.ReadAllText(file, Latin1).Split('\n'))
                 {
                     Match m = rx.Match(line.TrimEnd('\r'));
                     if (m.Success) return m.Groups[1].Value.Trim('"');
@@ -119,7 +119,7 @@ namespace MiveLia
                 s.Defaults += " (not a new install: options.cfg has " + string.Join(", ", saved.ToArray()) + ")";
                 return ("not a new install (options.cfg already has " + string.Join(", ", saved.ToArray()) + ") - options.cfg left as it is");
             }
-            string txt = hadOp ? File.ReadAllText(op, Bytes1) : "";
+            string txt = hadOp ? File.ReadAllText(op, Latin1) : "";
             if (hadOp) { string bk = op + ".bak-hang6200"; if (!File.Exists(bk)) File.Copy(op, bk); }
             if (txt.Length > 0 && !txt.EndsWith("\n")) txt += "\r\n";
             List<string> added = new List<string>();
@@ -128,7 +128,7 @@ namespace MiveLia
                 txt += kv.Key + " = " + kv.Value + "\r\n";
                 added.Add(kv.Key + " = " + kv.Value);
             }
-            File.WriteAllText(op, txt, Bytes1);
+            File.WriteAllText(op, txt, Latin1);
             return "new install: options.cfg " + (hadOp ? "(copy kept as options.cfg.bak-hang6200) " : "created ") + "with " + string.Join(", ", added.ToArray());
         }
 
@@ -141,7 +141,7 @@ namespace MiveLia
         {
             List<string> done = new List<string>();
             string userp = Path.Combine(root, "useropts.cfg");
-            string txt = File.Exists(userp) ? File.ReadAllText(userp, Bytes1) : "";
+            string txt = File.Exists(userp) ? File.ReadAllText(userp, Latin1) : "";
             if (!IsOff(CfgValue(userp)))
             {
                 // the game's own music lines are kept as comments, so RemoveOurs can put them back
@@ -158,7 +158,7 @@ namespace MiveLia
                 if (txt.Length > 0 && !txt.EndsWith("\n")) txt += "\r\n";
                 txt = txt + Mark + " added by the MxO Revived starter " + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + ": " + why + " Sound effects stay on. Music back on: music = on in LanveTro-audio.txt\r\n";
                 txt += "MusicSystemEnable = 0\r\n";
-                File.WriteAllText(userp, txt, Bytes1);
+                File.WriteAllText(userp, txt, Latin1);
                 done.Add("useropts.cfg: MusicSystemEnable = 0");
             }
             else
@@ -169,7 +169,7 @@ namespace MiveLia
             // options.cfg is read first: an "on" line there is switched off as well (backed up first)
             if (File.Exists(opp) && CfgValue(opp) != null && !IsOff(CfgValue(opp)))
             {
-                string t2 = File.ReadAllText(opp, Bytes1);
+                string t2 = File.ReadAllText(opp, Latin1);
                 string bk = opp + ".bak-audio6100"; if (!File.Exists(bk)) File.Copy(opp, bk);
                 List<string> lines = new List<string>(t2.Split('\n'));
                 bool done2 = false;
@@ -179,7 +179,7 @@ namespace MiveLia
                         lines[i] = "MusicSystemEnable = 0" + (lines[i].EndsWith("\r") ? "\r" : "");
                         done2 = true;
                     }
-                File.WriteAllText(opp, string.Join("\n", lines.ToArray()), Bytes1);
+                File.WriteAllText(opp, string.Join("\n", lines.ToArray()), Latin1);
                 s.OptionsChanged = true;
                 done.Add("options.cfg: MusicSystemEnable 1 -> 0 (copy kept as options.cfg.bak-audio6100)");
             }
@@ -194,7 +194,7 @@ namespace MiveLia
             string userp = Path.Combine(root, "useropts.cfg");
             if (File.Exists(userp))
             {
-                string t = File.ReadAllText(userp, Bytes1);
+                string t = File.ReadAllText(userp, Latin1);
                 if (t.Contains(Mark))
                 {
                     List<string> lines = new List<string>(t.Split('\n'));
@@ -206,7 +206,7 @@ namespace MiveLia
                         else if (t2.StartsWith(Mark + " was: ")) keep.Add(t2.Substring((Mark + " was: ").Length) + (lines[j].EndsWith("\r") ? "\r" : ""));
                         else keep.Add(lines[j]);
                     }
-                    File.WriteAllText(userp, string.Join("\n", keep.ToArray()), Bytes1);
+                    File.WriteAllText(userp, string.Join("\n", keep.ToArray()), Latin1);
                     done.Add("useropts.cfg: the starter's music line removed");
                 }
             }
@@ -215,14 +215,14 @@ namespace MiveLia
                 string opp = Path.Combine(root, "options.cfg");
                 if (File.Exists(opp) && IsOff(CfgValue(opp)))
                 {
-                    List<string> lines = new List<string>(File.ReadAllText(opp, Bytes1).Split('\n'));
+                    List<string> lines = new List<string>(File.ReadAllText(opp, Latin1).Split('\n'));
                     for (int j = 0; j < lines.Count; j++)
                         if (MusicLine.IsMatch(lines[j].TrimEnd('\r')))
                         {
                             lines[j] = "MusicSystemEnable = 1" + (lines[j].EndsWith("\r") ? "\r" : "");
                             break;
                         }
-                    File.WriteAllText(opp, string.Join("\n", lines.ToArray()), Bytes1);
+                    File.WriteAllText(opp, string.Join("\n", lines.ToArray()), Latin1);
                     done.Add("options.cfg: MusicSystemEnable back to 1");
                 }
                 s.OptionsChanged = false;
@@ -385,7 +385,7 @@ namespace MiveLia
             return args[i + 1];
         }
 
-        static readonly Encoding Bytes1 = Encoding.GetEncoding(28591);
+        static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
         static readonly Regex MusicLine = new Regex(@"^\s*MusicSystemEnable\s*=\s*(\S+)", RegexOptions.IgnoreCase);
         public static readonly KeyValuePair<string, string>[] NewInstallDefaults = new KeyValuePair<string, string>[]
         {
