@@ -30,7 +30,7 @@ namespace MiveLia
         };
 
         private const long KeySlot = 9241080L;
-        private const string KeySlot2009 = "d02dc4399250b84d53905917a0831eecdfa064904a1218dab30a556a14455149";
+        private const string KeySha2009 = "d02dc4399250b84d53905917a0831eecdfa064904a1218dab30a556a14455149";
         private static readonly string[] OurSigners = { "f54d3a47445ffcb9", "2317a7e6dd835274" }; // our websig keys (2010 / 2009)
 
         // [MIGRATE5101] TEST HOOKS (env-activated, dormant in production).
@@ -94,7 +94,7 @@ namespace MiveLia
                             byte[] kb = new byte[256]; fs.Position = KeySlot;
                             int total = 0;
                             while (total < 256) { int n = fs.Read(kb, total, 256 - total); if (n <= 0) break; total += n; }
-                            if (total < 256 || Sha(kb) != KeySlot2009) s.Add("a client.dll with another server's login key");
+                            if (total < 256 || Sha(kb) != KeySha2009) s.Add("a client.dll with another server's login key");
                         }
                     }
                 byte[] own = KeyGuard.LauncherSigner(Path.Combine(root, "launcher.exe"));
